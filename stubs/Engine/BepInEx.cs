@@ -1,0 +1,43 @@
+// Stand-in for the BepInEx mod loader's plugin API: the plugin base class and its logger. It is not BepInEx.
+using System;
+using System.Reflection;
+using BepInEx.Logging;
+using UnityEngine;
+
+namespace BepInEx
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class BepInPlugin : Attribute
+    {
+        public BepInPlugin(string GUID, string Name, string Version)
+        {
+            this.GUID = GUID;
+            this.Name = Name;
+            this.Version = Version;
+        }
+
+        public string GUID { get; }
+        public string Name { get; }
+        public string Version { get; }
+    }
+
+    public abstract class BaseUnityPlugin : MonoBehaviour
+    {
+        protected BaseUnityPlugin() => Logger = new ManualLogSource(GetType().GetCustomAttribute<BepInPlugin>()?.Name ?? GetType().Name);
+
+        protected ManualLogSource Logger { get; }
+    }
+}
+
+namespace BepInEx.Logging
+{
+    /// <summary>Writes each line to the console.</summary>
+    public class ManualLogSource
+    {
+        public ManualLogSource(string sourceName) => SourceName = sourceName;
+
+        public string SourceName { get; }
+
+        public void LogInfo(object data) => Console.WriteLine($"[Info   :{SourceName}] {data}");
+    }
+}
