@@ -16,8 +16,8 @@ internal sealed class CardCatalogControls : IDisposable
 {
     private const string Cyrillic = "АБВГДЕЁЖЗИЙКЛМНОПРСТУФХЦЧШЩЪЫЬЭЮЯабвгдеёжзийклмнопрстуфхцчшщъыьэюя";
 
-    private static readonly Color Ink = new(0.96f, 0.96f, 0.98f);
-    private static readonly Color Muted = new(0.69f, 0.72f, 0.78f);
+    internal static readonly Color Ink = new(0.96f, 0.96f, 0.98f);
+    internal static readonly Color Muted = new(0.69f, 0.72f, 0.78f);
     private static readonly Color Accent = new(1f, 0.64f, 0.23f);
     private static readonly Color FieldColor = new(0.16f, 0.19f, 0.25f);
     /// <summary>
