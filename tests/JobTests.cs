@@ -157,6 +157,7 @@ public class JobTests : HostTest
         Object.Destroy(Loader);
 
         Assert.Null(Catalog);
+        Assert.False(Harmony.HasAnyPatches("roundscardsoverview.plugin"));
         Assert.Equal(new[] { "Play", "Settings", "Quit" }, Labels(MainMenuHandler.instance.MainMenu));
         EscapeMenu.ToggleEsc();
         Assert.True(EscapeMenu.isOpen);

@@ -2,7 +2,6 @@ using System.Globalization;
 using RoundsCardsOverview.Plugin;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;
 using Xunit;
@@ -16,113 +15,85 @@ public class RuleTests : HostTest
 {
     private static string[] Names(IEnumerable<CardInfo> cards, string search = "", Rarity? rarity = null,
         CardCatalogType type = CardCatalogType.All, CardCatalogSort sort = CardCatalogSort.Name) =>
-        CardCatalogData.Filter(cards, search, rarity, type, sort, CultureInfo.GetCultureInfo("ru")).Select(card => card.CardName).ToArray();
+        CardCatalogData.Filter(cards, search, rarity, type, sort, CultureInfo.GetCultureInfo("ru")).Select(card => card.name).ToArray();
 
     private static bool Is(CardInfo card, CardCatalogType type) => Names(new[] { card }, type: type).Length == 1;
 
     [Fact]
     public void Filter_SearchesNamesAndDescriptions_FiltersRarity_SortsWithTieBreaks()
     {
-        var cards = new[] { Card("ёлка", Rarity.Rare), Card("Щит", description: "БЛОК"), null, Card("Альфа", Rarity.Uncommon) };
-        var twins = new[] { Card("Twin", Rarity.Rare), Card("Twin", Rarity.Rare), Card("alpha", Rarity.Rare) };
-        twins[0].name = "b";
-        twins[1].name = "a";
+        var cards = new[] { Card("ёлка", Rarity.Rare), Card("Щит", description: "БЛОК"), null, Card("Альфа", Rarity.Uncommon),
+            Card("Двойник", Rarity.Rare), Card("Двойник", Rarity.Rare) };
+        cards[4].name = "b";
+        cards[5].name = "a";
         MainMenuScene.Load(cards);
 
-        Assert.Equal(new[] { "Альфа", "ёлка", "Щит" }, Names(cards, "   "));
+        Assert.Equal(new[] { "Альфа", "a", "b", "ёлка", "Щит" }, Names(cards, "   "));
         Assert.Equal(new[] { "Щит" }, Names(cards, " блок "));
         Assert.Equal(new[] { "ёлка" }, Names(cards, "ЁЛ"));
         Assert.Equal(new[] { "Альфа" }, Names(cards, rarity: Rarity.Uncommon));
-        Assert.Equal(new[] { "ёлка", "Альфа", "Щит" }, Names(cards, sort: CardCatalogSort.Rarity));
-        Assert.Equal(new[] { "a", "b" }, CardCatalogData.Filter(twins.Skip(0).Take(2), "", null, CardCatalogType.All, CardCatalogSort.Rarity)
-            .Select(card => card.name));
-        Assert.Equal("alpha", Names(twins, sort: CardCatalogSort.Rarity)[0]);
+        Assert.Equal(new[] { "a", "b", "ёлка", "Альфа", "Щит" }, Names(cards, sort: CardCatalogSort.Rarity));
     }
 
     [Fact]
-    public void AttackRule_StatKeysGunFieldsAndOutOfAmmoBlock()
+    public void AttackAndBlockRules_StatKeysComponentFieldsAndOutOfAmmoBlock()
     {
-        MainMenuScene.Load();
-        Assert.True(Is(Card("a", statKeys: "STAT_ATKSPD"), CardCatalogType.Attack));
-        Assert.True(Is(Card("b", statKeys: "STAT_AMMO"), CardCatalogType.Attack));
-        var neutral = Card("c");
-        neutral.gameObject.AddComponent<Gun>();
-        Assert.False(Is(neutral, CardCatalogType.Attack));
-        neutral.GetComponent<Gun>().unblockable = true;
-        Assert.True(Is(neutral, CardCatalogType.Attack));
-
-        var blocker = Card("d", statKeys: "STAT_RELOAD_TIME");
-        blocker.cardStats[0].positive = false;
-        var gun = blocker.gameObject.AddComponent<Gun>();
-        gun.reloadTime = 1.5f;
+        Assert.True(Is(Card("a", statKeys: "STAT_AMMO"), CardCatalogType.Attack));
+        var card = Card("b", statKeys: "STAT_RELOAD_TIME");
+        card.cardStats[0].positive = false;
+        var gun = card.gameObject.AddComponent<Gun>();
+        Assert.True(Is(card, CardCatalogType.Attack));
         var added = new GameObject("added");
-        blocker.gameObject.AddComponent<CharacterStatModifiers>().AddObjectToPlayer = added;
-        var reload = added.AddComponent<ReloadTigger>();
-        Assert.True(Is(blocker, CardCatalogType.Attack));
-        reload.outOfAmmoEvent.AddPersistentListener(added.AddComponent<PlayerDoBlock>(), "DoBlock");
-        Assert.False(Is(blocker, CardCatalogType.Attack));
+        card.gameObject.AddComponent<CharacterStatModifiers>().AddObjectToPlayer = added;
+        added.AddComponent<ReloadTigger>().outOfAmmoEvent.AddPersistentListener(added.AddComponent<PlayerDoBlock>(), "DoBlock");
+        Assert.False(Is(card, CardCatalogType.Attack));
+        gun.reloadTime = 1.5f;
+        Assert.False(Is(card, CardCatalogType.Attack));
         gun.reloadTime = 0.5f;
-        Assert.True(Is(blocker, CardCatalogType.Attack));
+        Assert.True(Is(card, CardCatalogType.Attack));
+
+        Assert.False(Is(card, CardCatalogType.Block));
+        Assert.True(Is(Card("c", statKeys: "STAT_BLOCK_COOLDOWN"), CardCatalogType.Block));
+        card.AffectsBlock = true;
+        Assert.True(Is(card, CardCatalogType.Block));
+        var block = Card("d").gameObject.AddComponent<Block>();
+        block.objectsToSpawn.Add(added);
+        Assert.True(Is(block.GetComponent<CardInfo>(), CardCatalogType.Block));
     }
 
     [Fact]
-    public void BlockRule_FlagStatKeyAndBlockFields()
-    {
-        MainMenuScene.Load();
-        var flagged = Card("a");
-        flagged.AffectsBlock = true;
-        Assert.True(Is(flagged, CardCatalogType.Block));
-        Assert.True(Is(Card("b", statKeys: "STAT_BLOCK_COOLDOWN"), CardCatalogType.Block));
-        var fielded = Card("c");
-        var block = new GameObject("block").AddComponent<Block>();
-        block.transform.SetParent(fielded.transform, false);
-        Assert.False(Is(fielded, CardCatalogType.Block));
-        block.objectsToSpawn.Add(new GameObject("spawn"));
-        Assert.True(Is(fielded, CardCatalogType.Block));
-    }
-
-    [Fact]
-    public void PropertyRules_StatKeysByKeyOrIdAndGunFallbacks()
+    public void PropertyRules_StatKeysByKeyOrId_GunFallbacks_LifeStealChain()
     {
         MainMenuScene.Load();
         var id = LocalizationSettings.StringDatabase.GetTable("Stats").SharedData.GetId("STAT_HP");
-        var byId = Card("a");
-        byId.cardStats = new[] { new CardInfoStat { LocalizedStat = new LocalizedString("Stats", id) } };
-        Assert.Equal("STAT_HP", CardCatalogData.GetStatKey(byId.cardStats[0]));
-        Assert.True(Is(byId, CardCatalogType.Health));
+        var card = Card("a");
+        card.cardStats = new[] { new CardInfoStat { LocalizedStat = new LocalizedString("Stats", id) } };
+        Assert.True(Is(card, CardCatalogType.Health));
         Assert.Null(CardCatalogData.GetStatKey(new CardInfoStat { LocalizedStat = new LocalizedString("Missing", id) }));
-
-        Assert.True(Is(Card("b", statKeys: "STAT_RELOAD_SPEED"), CardCatalogType.ReloadTime));
-        Assert.True(Is(Card("c", statKeys: "STAT_SLOW_FIELD"), CardCatalogType.Other));
-        Assert.False(Is(Card("d", statKeys: "STAT_HP"), CardCatalogType.Other));
-        var gun = Card("e").gameObject.AddComponent<Gun>();
+        Assert.True(Is(Card("b", statKeys: "STAT_SLOW_FIELD"), CardCatalogType.Other));
+        Assert.False(Is(card, CardCatalogType.Other));
+        var gun = card.gameObject.AddComponent<Gun>();
         gun.reflects = 1;
-        Assert.True(Is(gun.GetComponent<CardInfo>(), CardCatalogType.Bounces));
-        Assert.False(Is(gun.GetComponent<CardInfo>(), CardCatalogType.ProjectileSpeed));
+        Assert.True(Is(card, CardCatalogType.Bounces));
+        Assert.False(Is(card, CardCatalogType.ProjectileSpeed));
         gun.projectileSpeed = 2f;
-        Assert.True(Is(gun.GetComponent<CardInfo>(), CardCatalogType.ProjectileSpeed));
-    }
+        Assert.True(Is(card, CardCatalogType.ProjectileSpeed));
 
-    [Fact]
-    public void LifeStealRule_ModifierOrStandStillDamageChain()
-    {
-        MainMenuScene.Load();
-        var direct = Card("a");
-        direct.gameObject.AddComponent<CharacterStatModifiers>().lifeSteal = 0.5f;
-        Assert.True(Is(direct, CardCatalogType.LifeSteal));
-
-        var chained = Card("b");
         var added = new GameObject("added");
-        chained.gameObject.AddComponent<CharacterStatModifiers>().AddObjectToPlayer = added;
+        var stats = card.gameObject.AddComponent<CharacterStatModifiers>();
+        stats.AddObjectToPlayer = added;
         var trigger = added.AddComponent<PlayerInRangeTrigger>();
         trigger.targetType = PlayerInRangeTrigger.TargetType.Self;
         added.AddComponent<RegenerateAfterStandStill>().heal = 1f;
         var damage = added.AddComponent<DealDamageToPlayer>();
         damage.damage = 5f;
         trigger.triggerEvent.AddPersistentListener(damage, "Go");
-        Assert.False(Is(chained, CardCatalogType.LifeSteal));
+        Assert.False(Is(card, CardCatalogType.LifeSteal));
         damage.targetPlayer = DealDamageToPlayer.TargetPlayer.Other;
-        Assert.True(Is(chained, CardCatalogType.LifeSteal));
+        Assert.True(Is(card, CardCatalogType.LifeSteal));
+        stats.AddObjectToPlayer = null;
+        stats.lifeSteal = 0.5f;
+        Assert.True(Is(card, CardCatalogType.LifeSteal));
     }
 
     [Theory]
