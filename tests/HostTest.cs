@@ -1,12 +1,5 @@
-using RoundsCardsOverview.Plugin;
-using TMPro;
-using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.Localization;
 using UnityEngine.UI;
-using Xunit;
-using Event = UnityEngine.Event;
-using Object = UnityEngine.Object;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 

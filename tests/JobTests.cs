@@ -1,11 +1,4 @@
 using HarmonyLib;
-using TMPro;
-using UnityEngine;
-using UnityEngine.Localization;
-using UnityEngine.Localization.Settings;
-using Xunit;
-using Object = UnityEngine.Object;
-using Rarity = CardInfo.Rarity;
 
 namespace RoundsCardsOverview.Tests;
 
@@ -44,6 +37,7 @@ public class JobTests : HostTest
         Click("Cards");
 
         Assert.True(Catalog.IsOpen);
+        Assert.Equal(72f, Catalog.barHeight);
         Assert.Equal(new[] { "apple", "Mid", "Zed" }, Shown());
         Assert.Equal(new[] { "Back" }, Labels(Catalog));
     }

@@ -1,12 +1,4 @@
 using System.Globalization;
-using RoundsCardsOverview.Plugin;
-using TMPro;
-using UnityEngine;
-using UnityEngine.Localization;
-using UnityEngine.Localization.Settings;
-using Xunit;
-using Object = UnityEngine.Object;
-using Rarity = CardInfo.Rarity;
 
 namespace RoundsCardsOverview.Tests;
 
@@ -203,7 +195,7 @@ public class RuleTests : HostTest
 
         label.font = font;
         Click("Cards");
-        Assert.True(Catalog.IsOpen);
+        Assert.Equal(64f, Catalog.barHeight);
         Assert.Equal(new[] { "Back" }, Labels(Catalog));
         LocalizationSettings.SelectedLocale = Locale.CreateLocale("ru-RU");
         Assert.Equal(new[] { "Назад" }, Labels(Catalog));
