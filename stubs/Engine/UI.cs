@@ -170,15 +170,7 @@ namespace TMPro
         public bool isFocused { get; private set; }
         public bool wasCanceled { get; private set; }
 
-        public string text
-        {
-            get => _text;
-            set
-            {
-                SetTextWithoutNotify(value);
-                onValueChanged.Invoke(_text);
-            }
-        }
+        public string text => _text;
 
         public int stringPosition
         {
