@@ -99,9 +99,9 @@ internal sealed class CardCatalogSearchEditing : MonoBehaviour
 
         var text = field.textComponent.textInfo;
         var visible = 0;
-        // Maps the string index to a visible character index; stopping at characterCount - 1 keeps
-        // the lookup in range.
-        while (visible < text.characterCount - 1 && text.characterInfo[visible].index < start)
+        // Maps the string index to a visible character index; past the last character the caret
+        // stands at characterCount.
+        while (visible < text.characterCount && text.characterInfo[visible].index < start)
             visible++;
 
         field.caretPosition = visible;

@@ -127,6 +127,7 @@ public class JobTests : HostTest
         Key(KeyCode.Backspace);
 
         Assert.Equal("foo ", Search.text);
+        Assert.Equal(4, Search.stringPosition);
         Key(KeyCode.Backspace);
         Assert.Equal("", Search.text);
     }

@@ -113,16 +113,16 @@ namespace TMPro
         public TextAlignmentOptions alignment;
         public FontStyles fontStyle;
 
-        /// <summary>One entry per string index, and one for the end of the text, where a caret can stand.</summary>
+        /// <summary>One entry per string index; the array keeps a spare one for the end of the text, where a caret can stand.</summary>
         public TMP_TextInfo textInfo
         {
             get
             {
-                var count = (text ?? "").Length + 1;
+                var count = (text ?? "").Length;
                 return new TMP_TextInfo
                 {
                     characterCount = count,
-                    characterInfo = Enumerable.Range(0, count).Select(i => new TMP_CharacterInfo { index = i }).ToArray()
+                    characterInfo = Enumerable.Range(0, count + 1).Select(i => new TMP_CharacterInfo { index = i }).ToArray()
                 };
             }
         }
