@@ -239,7 +239,7 @@ internal sealed class CardCatalogControls : IDisposable
         Stretch(rect, 0f, 0.64f);
     }
 
-    private static void Stretch(RectTransform rect, float bottom, float top)
+    internal static void Stretch(RectTransform rect, float bottom, float top)
     {
         rect.anchorMin = new Vector2(0f, bottom);
         rect.anchorMax = new Vector2(1f, top);

@@ -29,12 +29,7 @@ internal sealed class CardCatalogView : MonoBehaviour
         return rect;
     }
 
-    internal static void Fill(RectTransform rect)
-    {
-        rect.anchorMin = Vector2.zero;
-        rect.anchorMax = Vector2.one;
-        rect.offsetMin = rect.offsetMax = Vector2.zero;
-    }
+    internal static void Fill(RectTransform rect) => CardCatalogControls.Stretch(rect, 0f, 1f);
 
     internal void Build(CardChoice cardChoice, TextMeshProUGUI template)
     {
