@@ -175,7 +175,7 @@ namespace TMPro
         public int stringPosition
         {
             get => selectionStringFocusPosition;
-            set => selectionStringAnchorPosition = selectionStringFocusPosition = Math.Max(0, Math.Min(value, _text.Length));
+            set => selectionStringAnchorPosition = selectionStringFocusPosition = Mathf.Clamp(value, 0, _text.Length);
         }
 
         public int caretPosition

@@ -285,7 +285,7 @@ namespace UnityEngine
         {
             var siblings = _parent.children;
             siblings.Remove(this);
-            siblings.Insert(Math.Min(Math.Max(index, 0), siblings.Count), this);
+            siblings.Insert(Mathf.Clamp(index, 0, siblings.Count), this);
         }
     }
 
