@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using UnityEngine.Localization.Settings;
-using Object = UnityEngine.Object;
 
 namespace RoundsCardsOverview.Plugin;
 
