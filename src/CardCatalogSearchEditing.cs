@@ -26,9 +26,9 @@ internal sealed class CardCatalogSearchEditing : MonoBehaviour
 
         // An event with no key code carrying U+007F counts as a backward word delete even without
         // the Ctrl flag.
-        var backspace = evt.keyCode == 0 && evt.character == '\u007f';
-        var deleteWord = backspace || evt.control && evt.keyCode == KeyCode.Backspace;
-        if (!deleteWord && (!evt.control || evt.keyCode != KeyCode.Delete))
+        var translatedBackspace = evt.keyCode == KeyCode.None && evt.character == '\u007f';
+        var backward = translatedBackspace || evt.control && evt.keyCode == KeyCode.Backspace;
+        if (!backward && (!evt.control || evt.keyCode != KeyCode.Delete))
             return true;
 
         if (SystemInfo.operatingSystemFamily != OperatingSystemFamily.Windows ||
@@ -47,20 +47,20 @@ internal sealed class CardCatalogSearchEditing : MonoBehaviour
 
         // Both forms of Ctrl+Backspace can arrive in one frame; the second is swallowed so one
         // press removes one word.
-        if (deleteWord && owner.IsPairedBackspace(backspace))
+        if (backward && owner.IsPairedBackspace(translatedBackspace))
             return false;
 
         if (__instance.selectionStringAnchorPosition != __instance.selectionStringFocusPosition)
         {
             // With a selection the stock handler deletes it; the DEL form gets a Backspace key
             // code so it is not typed as a character.
-            if (backspace)
+            if (translatedBackspace)
                 evt.keyCode = KeyCode.Backspace;
 
             return true;
         }
 
-        DeleteWord(__instance, deleteWord);
+        DeleteWord(__instance, backward);
         return false;
     }
 
@@ -92,11 +92,11 @@ internal sealed class CardCatalogSearchEditing : MonoBehaviour
         field.SetTextWithoutNotify(value.Remove(start, end - start));
         field.stringPosition = start;
 
-        var text = field.textComponent.textInfo;
+        var textInfo = field.textComponent.textInfo;
         var visible = 0;
         // Maps the string index to a visible character index; past the last character the caret
         // stands at characterCount.
-        while (visible < text.characterCount && text.characterInfo[visible].index < start)
+        while (visible < textInfo.characterCount && textInfo.characterInfo[visible].index < start)
             visible++;
 
         field.caretPosition = visible;
