@@ -91,11 +91,11 @@ internal static class CardCatalogData
             return false;
         // For those cards only a shorter reload counts. Otherwise any reload change from 1 and 0
         // does.
-        var actualReloadTime = blocksOnOutOfAmmo
+        var reloadChanged = blocksOnOutOfAmmo
             ? gun.reloadTime < 1f || gun.reloadTimeAdd < 0f
             : gun.reloadTime != 1f || gun.reloadTimeAdd != 0f;
         return !(gun.damage == 1f && gun.bulletDamageMultiplier == 1f && gun.percentageDamage == 0f
-            && gun.attackSpeed == 1f && !actualReloadTime && gun.ammo == 0 && gun.ammoReg == 0f
+            && gun.attackSpeed == 1f && !reloadChanged && gun.ammo == 0 && gun.ammoReg == 0f
             && gun.projectileSpeed == 1f && gun.projectielSimulatonSpeed == 1f && gun.projectileSize == 0f
             && gun.size == 0f && gun.gravity == 1f && gun.spread == 0f && gun.multiplySpread == 1f
             && gun.evenSpread == 0f && gun.drag == 0f && gun.reflects == 0 && gun.smartBounce == 0
