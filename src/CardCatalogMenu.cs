@@ -112,7 +112,6 @@ internal sealed class CardCatalogMenu : IDisposable
         CardCatalogView.Fill(content);
         try
         {
-            var originalButton = _entry;
             var locale = LocalizationSettings.SelectedLocale;
             var settings = FindSettingsPage();
             var settingsBack = settings == null ? null : FindSettingsBack(settings);
@@ -121,11 +120,11 @@ internal sealed class CardCatalogMenu : IDisposable
             var root = CardCatalogView.NewRect("Catalog", content);
             CardCatalogView.Fill(root);
             var view = root.gameObject.AddComponent<CardCatalogView>();
-            view.Build(cardChoice, originalButton.GetComponentInChildren<TMPro.TextMeshProUGUI>(true));
+            view.Build(cardChoice, _entry.GetComponentInChildren<TMPro.TextMeshProUGUI>(true));
             view.RefreshLocale(IsRussian(locale));
             // A back button cloned from settings keeps its own localized label. The fallback
             // clones the entry and gets an explicit label, tracked for locale changes.
-            var back = CloneButton(settingsBack ?? originalButton, root, "Back", settingsBack == null ? BackLabel(locale) : null,
+            var back = CloneButton(settingsBack ?? _entry, root, "Back", settingsBack == null ? BackLabel(locale) : null,
                 () => ListMenu.instance.CloseTopPage());
             var backVisuals = back.GetComponent<ListMenuButton>();
             backVisuals.hideBar = false;
@@ -195,8 +194,7 @@ internal sealed class CardCatalogMenu : IDisposable
             // Clears label-update listeners copied from the template, which could otherwise
             // overwrite the label.
             AccessTools.Field(typeof(UILocalizedString), "m_onStringUpdated").SetValue(localized, new UnityEvent());
-            var text = localized.Text;
-            text.fontStyle &= ~TMPro.FontStyles.Bold;
+            localized.Text.fontStyle &= ~TMPro.FontStyles.Bold;
             if (label != null)
                 SetLabel(result, label);
             // Reparented before the finally block, so destroying the staging object does not take
