@@ -2,8 +2,8 @@ using HarmonyLib;
 
 namespace RoundsCardsOverview.Tests;
 
-/// <summary>One test a job of the plugin, each through the plugin as the host starts it.</summary>
-public class JobTests : HostTest
+/// <summary>One test per feature of the plugin, each through the plugin as the host starts it.</summary>
+public class FeatureTests : HostTest
 {
     [Fact]
     public void Load_PatchesTheGameAndTraces()
